@@ -229,13 +229,13 @@ namespace RoarAgentSVC
                     // WORK_DIR is joined to the file name without a separator, so it must end with
                     // one. For example, "C:\agent\" gives "C:\agent\AgentSVCLog.txt". Write
                     // failures are ignored so they never escape the stream-reader thread.
-                    try { File.AppendAllText(ConfigurationManager.AppSettings["WORK_DIR"].ToString() + "AgentSVCLog.txt", e.Data); }
+                    try { File.AppendAllText(ConfigurationManager.AppSettings["WORK_DIR"].ToString() + "AgentSVCLog.txt", e.Data == null ? null : e.Data + Environment.NewLine); }
                     catch (Exception) { }
                 };
 
                 _process.ErrorDataReceived += (sender, e) =>
                 {
-                    try { File.AppendAllText(ConfigurationManager.AppSettings["WORK_DIR"].ToString() + "AgentSVCLog.txt", e.Data); }
+                    try { File.AppendAllText(ConfigurationManager.AppSettings["WORK_DIR"].ToString() + "AgentSVCLog.txt", e.Data == null ? null : e.Data + Environment.NewLine); }
                     catch (Exception) { }
 
                 };
@@ -248,10 +248,11 @@ namespace RoarAgentSVC
             catch (Exception ex)
             {
                 WriteToLog("Error in process start...\r\n" + ex.Message, EventLogEntryType.Warning);
+                _process = null;
             }
 
-            // This is null if setup failed before the Process was created, or an unstarted Process
-            // if Start threw.
+            // This is null if setup failed before the Process was created or Start threw, so the
+            // timer relaunches the agent.
             return _process;
 
         }
@@ -299,6 +300,7 @@ namespace RoarAgentSVC
             // RoarAgentSVC
             // 
             this.ServiceName = "RoarAgentSVC";
+            this.CanPauseAndContinue = true;
             ((System.ComponentModel.ISupportInitialize)(this.roarAgentEventLog)).EndInit();
 
         }
