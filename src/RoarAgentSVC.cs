@@ -43,6 +43,11 @@ namespace RoarAgentSVC
 
         Process agent;
         Timer timer;
+        // OnTimer runs on a pool thread; OnStop and OnTimer take this lock to kill or relaunch the agent.
+        readonly object agentLock = new object();
+        // The agent's stdout and stderr are read on two threads; this lock keeps their appends to
+        // AgentSVCLog.txt from failing on each other's open file.
+        readonly object agentLogLock = new object();
         private System.ComponentModel.IContainer components;
         private System.Diagnostics.EventLog roarAgentEventLog;
         [DllImport("advapi32.dll", SetLastError = true)]
@@ -107,19 +112,24 @@ namespace RoarAgentSVC
                 serviceStatus.dwWaitHint = 100000;
                 SetServiceStatus(this.ServiceHandle, ref serviceStatus);
                 WriteToLog("Stopping Roar Agent Service", EventLogEntryType.Information);
-                // The timer stops before the agent is killed so that OnTimer does not relaunch it.
+                // The timer stops before the agent is killed, and OnTimer checks it under agentLock, so
+                // a tick that is already running does not relaunch the agent.
                 timer.Stop();
                 WriteToLog("Stopped Roar Agent Service successfully", EventLogEntryType.Information);
                 timer.Dispose();
                 // Kill the agent process if it's still running
-                if (agent != null)
+                lock (agentLock)
                 {
-                    agent.Kill();
-                    // Waiting for exit means the process is gone before the service reports
-                    // Stopped.
-                    agent.WaitForExit();
-                    agent.Dispose();
-                    agent = null;
+                    if (agent != null)
+                    {
+                        if (!agent.HasExited)
+                            agent.Kill();
+                        // Waiting for exit means the process is gone before the service reports
+                        // Stopped.
+                        agent.WaitForExit();
+                        agent.Dispose();
+                        agent = null;
+                    }
                 }
 
                 // Update the service state to Stopped
@@ -151,25 +161,32 @@ namespace RoarAgentSVC
         {
             try
             {
-                if (agent != null)
+                lock (agentLock)
                 {
-                    // Refresh drops cached process information so HasExited reflects the current
-                    // state.
-                    agent.Refresh();
-                }
-                // A relaunch happens when the agent has exited or when no process was obtained
-                // earlier.
-                if (agent != null && agent.HasExited)
-                {
-                    WriteToLog("Restarting Roar Agent Service", EventLogEntryType.Information);
-                    agent = ExecuteCommand(GetExePath());
-                }
-                else if (agent == null)
-                {
-                    WriteToLog("Restarting Roar Agent Service", EventLogEntryType.Information);
-                    agent = ExecuteCommand(GetExePath());
-                }
+                    // A tick that comes after OnStop has stopped the timer does not relaunch the agent.
+                    if (!timer.Enabled)
+                        return;
+                    if (agent != null)
+                    {
+                        // Refresh drops cached process information so HasExited reflects the current
+                        // state.
+                        agent.Refresh();
+                    }
+                    // A relaunch happens when the agent has exited or when no process was obtained
+                    // earlier.
+                    if (agent != null && agent.HasExited)
+                    {
+                        WriteToLog("Restarting Roar Agent Service", EventLogEntryType.Information);
+                        agent.Dispose();
+                        agent = ExecuteCommand(GetExePath());
+                    }
+                    else if (agent == null)
+                    {
+                        WriteToLog("Restarting Roar Agent Service", EventLogEntryType.Information);
+                        agent = ExecuteCommand(GetExePath());
+                    }
 
+                }
             }
             catch (Exception ex)
             {
@@ -212,7 +229,7 @@ namespace RoarAgentSVC
                 // minute later.
                 var agentVariableNames = new List<string>() { "URL", "AGENT_ID", "AGENT_NAME", "AGENT_UID", "JOB_QUEUE", "RESPONSE_QUEUE", "AWS_REGION", "AWS_ACCESS_KEY_ID", "AWS_SECRET_ACCESS_KEY", "WORK_DIR" };
                 foreach (string name in agentVariableNames)
-                    startInfo.EnvironmentVariables.Add(name, ConfigurationManager.AppSettings[name].ToString());
+                    startInfo.EnvironmentVariables[name] = ConfigurationManager.AppSettings[name].ToString();
 
                 startInfo.CreateNoWindow = true;
                 // Shell execute must be off for both output redirection and EnvironmentVariables
@@ -229,13 +246,13 @@ namespace RoarAgentSVC
                     // WORK_DIR is joined to the file name without a separator, so it must end with
                     // one. For example, "C:\agent\" gives "C:\agent\AgentSVCLog.txt". Write
                     // failures are ignored so they never escape the stream-reader thread.
-                    try { File.AppendAllText(ConfigurationManager.AppSettings["WORK_DIR"].ToString() + "AgentSVCLog.txt", e.Data == null ? null : e.Data + Environment.NewLine); }
+                    try { lock (agentLogLock) File.AppendAllText(ConfigurationManager.AppSettings["WORK_DIR"].ToString() + "AgentSVCLog.txt", e.Data == null ? null : e.Data + Environment.NewLine); }
                     catch (Exception) { }
                 };
 
                 _process.ErrorDataReceived += (sender, e) =>
                 {
-                    try { File.AppendAllText(ConfigurationManager.AppSettings["WORK_DIR"].ToString() + "AgentSVCLog.txt", e.Data == null ? null : e.Data + Environment.NewLine); }
+                    try { lock (agentLogLock) File.AppendAllText(ConfigurationManager.AppSettings["WORK_DIR"].ToString() + "AgentSVCLog.txt", e.Data == null ? null : e.Data + Environment.NewLine); }
                     catch (Exception) { }
 
                 };

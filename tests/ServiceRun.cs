@@ -32,13 +32,18 @@ namespace RoarAgentSVC.Tests
                 WriteAgent();
             var start = new ProcessStartInfo("mono-service", $"--no-daemon -l:{Dir}lock {Dir}RoarAgentSVC.exe") { WorkingDirectory = Dir };
             start.Environment["MONO_EVENTLOG_TYPE"] = "local:" + Dir + "events";
+            // A setting the service's own environment has too: the agent gets the configured value.
+            start.Environment["URL"] = "http://elsewhere";
             Service = Process.Start(start);
         }
 
-        /// <summary>An agent that records its pid, prints a line to stdout and one to stderr, then waits.</summary>
+        /// <summary>
+        /// An agent that records its pid, prints 3000 lines to stdout while it prints 3000 to stderr,
+        /// then one more line to each, then waits.
+        /// </summary>
         public void WriteAgent()
         {
-            File.WriteAllText(Dir + "agent.tmp", "#!/bin/sh\necho $$ >> \"${WORK_DIR}pids\"\necho \"out $AGENT_NAME $URL\"\necho \"err $AGENT_UID\" >&2\nexec sleep 300\n");
+            File.WriteAllText(Dir + "agent.tmp", "#!/bin/sh\necho $$ >> \"${WORK_DIR}pids\"\nseq 3000 & seq 3000 >&2; wait\necho \"out $AGENT_NAME $URL\"\necho \"err $AGENT_UID\" >&2\nexec sleep 300\n");
             File.SetUnixFileMode(Dir + "agent.tmp", UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
             File.Move(Dir + "agent.tmp", Dir + "agent.sh");
         }

@@ -8,7 +8,8 @@ namespace RoarAgentSVC.Tests
         public void StartRunsTheAgentWithTheConfiguredSettings()
         {
             using var run = new ServiceRun();
-            run.Await(() => run.Started && run.AgentLog.Length >= 2);
+            run.Await(() => run.Started && run.AgentLog.Length >= 6002);
+            Assert.Equal(6002, run.AgentLog.Length);
             Assert.Contains("out tester http://localhost:8080", run.AgentLog);
             Assert.Contains("err u7", run.AgentLog);
             Assert.Contains("Starting Roar Agent Service", run.Events);
