@@ -196,7 +196,7 @@ namespace RoarAgentSVC
 
         private string GetExePath()
         {
-            string ServicePath = string.Empty;
+            string exePath = string.Empty;
             try
             {
                 // When EXEPATH is missing or empty, the empty string is still returned and passed
@@ -205,7 +205,7 @@ namespace RoarAgentSVC
                 else
                 {
                     WriteToLog("Agent EXEPATH: " + ConfigurationManager.AppSettings["EXEPATH"], EventLogEntryType.Information);
-                    ServicePath = ConfigurationManager.AppSettings["EXEPATH"];
+                    exePath = ConfigurationManager.AppSettings["EXEPATH"];
                 }
             }
             catch (Exception ex)
@@ -213,7 +213,7 @@ namespace RoarAgentSVC
                 WriteToLog("Error while getting the service executable.\r\n" + ex.Message, EventLogEntryType.Error);
             }
 
-            return ServicePath;
+            return exePath;
 
         }
 
